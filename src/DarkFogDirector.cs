@@ -132,7 +132,7 @@ namespace DarkFogDirector
             if (_harmony != null)
             {
                 // Exceptions while unpatching on shutdown are deliberately ignored.
-                try { _harmony.UnpatchSelf(); }
+                try { _harmony.UnpatchAll(_harmony.Id); }
                 catch { /* 无副作用 */ }
             }
         }
