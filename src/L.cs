@@ -165,7 +165,7 @@ namespace DarkFogDirector
 
             // 设置
             Add("st_default",        "选择起点巢穴与目标星系，然后点「发射」。", "Pick a source hive and a target system, then press LAUNCH.",
-                             "Choisissez une ruche et un système, puis LANCR.", "Quellnest und Zielsystem wählen, dann START.", "発射元の巣と目標星系を選び、発射を押してください。");
+                             "Choisissez une ruche et un système, puis LANCER.", "Quellnest und Zielsystem wählen, dann START.", "発射元の巣と目標星系を選び、発射を押してください。");
             Add("st_not_in_game",    "未进入游戏（读不到星图）。",          "Not in a game (cluster not loaded).",
                              "Pas en partie (amas non chargé).", "Kein Spielstand (Haufen nicht geladen).", "ゲーム内ではありません（星団未読込）。");
             Add("st_pick_hive",      "请先选择一个起点巢穴。",              "Select a source hive first.",

@@ -22,7 +22,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
         Backslash = 92,
         F9 = 290,
         F10 = 291,
