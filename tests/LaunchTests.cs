@@ -40,10 +40,10 @@ namespace DarkFogDirector.Tests
         {
             Orders("Beta => Delta!");
             FourStars("hive Beta 0 2");
-            string log = Run("frames 59");
+            Run("frames 59");
             Assert.Equal(DFTinderComponent.StageDocked, Tinder(BetaHive, 1).stage);
 
-            log = Run("frames 5");
+            string log = Run("frames 5");
             Assert.Contains("强制发射：巢穴 1000009 -> Delta(#3)", log);
             Assert.Equal(3, TargetStar(BetaHive, 1));
             Assert.Equal(DFTinderComponent.StageDocked, Tinder(BetaHive, 2).stage);

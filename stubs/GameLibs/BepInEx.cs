@@ -47,12 +47,12 @@ namespace BepInEx.Logging
     /// <summary>Prints one line an entry to standard output.</summary>
     public class ManualLogSource
     {
+        private readonly string _sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) { Write("Info", data); }
         public void LogWarning(object data) { Write("Warning", data); }
@@ -60,7 +60,7 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+            Console.WriteLine($"[{level,-7}:{_sourceName}] {data}");
         }
     }
 }
@@ -72,10 +72,11 @@ namespace BepInEx.Configuration
     {
         private readonly Dictionary<string, string> _read = new Dictionary<string, string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+        private readonly string _path;
 
         public ConfigFile(string path)
         {
-            ConfigFilePath = path;
+            _path = path;
             if (!File.Exists(path)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(path))
@@ -89,8 +90,6 @@ namespace BepInEx.Configuration
                 }
             }
         }
-
-        public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -118,7 +117,7 @@ namespace BepInEx.Configuration
                 }
                 lines.Add("");
             }
-            File.WriteAllLines(ConfigFilePath, lines);
+            File.WriteAllLines(_path, lines);
         }
     }
 
@@ -132,10 +131,10 @@ namespace BepInEx.Configuration
             Description = description;
         }
 
-        public ConfigFile ConfigFile { get; }
-        public string Section { get; }
-        public string Key { get; }
-        public string Description { get; }
+        internal ConfigFile ConfigFile { get; }
+        internal string Section { get; }
+        internal string Key { get; }
+        internal string Description { get; }
 
         internal abstract string GetSerialized();
         internal abstract void SetSerialized(string text);
@@ -184,21 +183,21 @@ namespace BepInEx.Configuration
     /// <summary>A key binding, stored in the cfg file by its key name.</summary>
     public struct KeyboardShortcut
     {
+        private readonly KeyCode _mainKey;
+
         public KeyboardShortcut(KeyCode mainKey)
         {
-            MainKey = mainKey;
+            _mainKey = mainKey;
         }
-
-        public KeyCode MainKey { get; }
 
         public bool IsDown()
         {
-            return Input.GetKeyDown(MainKey);
+            return Input.GetKeyDown(_mainKey);
         }
 
         public override string ToString()
         {
-            return MainKey.ToString();
+            return _mainKey.ToString();
         }
     }
 }
