@@ -114,8 +114,9 @@ namespace DarkFogDirector
         // ------------------------------------------------------------
         // 强制起飞（PrepareDispatchLogic 前缀入口）
         // ------------------------------------------------------------
-        // 按巢穴 astroId 记录上次强制起飞的 tick，用于冷却
+        // 按巢穴 astroId 记录上次强制起飞的 tick，用于冷却；换新星系时清空
         private static readonly Dictionary<int, int> ForceClock = new Dictionary<int, int>();
+        private static GalaxyData _clockGalaxy;
 
         /// <summary>
         /// 返回 true = 跳过原版 PrepareDispatchLogic（我们自己完成发射）；
@@ -145,6 +146,11 @@ namespace DarkFogDirector
             if (!IsTinderLoaded(hive, slot)) return false;
 
             // ---- 冷却：同一巢穴两次强制起飞之间至少间隔 ForceCooldownTicks ----
+            if (!ReferenceEquals(_clockGalaxy, hive.sector.galaxy))
+            {
+                ForceClock.Clear();
+                _clockGalaxy = hive.sector.galaxy;
+            }
             int nowTick = hive.ticks;
             int last;
             if (ForceClock.TryGetValue(hive.hiveAstroId, out last))

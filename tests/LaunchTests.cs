@@ -47,6 +47,9 @@ namespace DarkFogDirector.Tests
             Assert.Contains("强制发射：巢穴 1000009 -> Delta(#3)", log);
             Assert.Equal(3, TargetStar(BetaHive, 1));
             Assert.Equal(DFTinderComponent.StageDocked, Tinder(BetaHive, 2).stage);
+
+            FourStars("hive Beta 0 2");
+            Assert.Contains("强制发射：巢穴 1000009 -> Delta(#3)", Run("frames 64"));
         }
 
         [Fact]
