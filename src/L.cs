@@ -19,7 +19,7 @@ namespace DarkFogDirector
         /// <summary>
         /// Starts on the English column, so a row read before any detection is English.
         /// </summary>
-        private static int _index = 1;
+        private static int _index = LangEn;
         /// <summary>
         /// Sentinel that no real LCID is expected to equal, so the first Refresh always maps a
         /// language. The fallback value 0 differs from it too.
@@ -74,7 +74,7 @@ namespace DarkFogDirector
                 // An in-range column is returned as stored. A shorter row falls back to column 1
                 // (English), or to the key if the row has only one entry.
                 if (_index >= 0 && _index < row.Length) return row[_index];
-                return row.Length > 1 ? row[1] : key;
+                return row.Length > LangEn ? row[LangEn] : key;
             }
             // An unknown key shows as its own key text, e.g. T("foo") returns "foo".
             return key; // 兜底：没收录的文本按原文显示

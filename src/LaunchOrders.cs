@@ -319,7 +319,7 @@ namespace DarkFogDirector
         {
             if (t.stage == TinderIdleStage) return L.T("stage_docked");
             if (t.stage == -1) return L.T("stage_takeoff");
-            if (t.stage == 0) return L.T("stage_sailing");
+            if (t.stage == TinderSailingStage) return L.T("stage_sailing");
             return L.T("stage_other", t.stage);
         }
     }

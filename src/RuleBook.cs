@@ -144,7 +144,7 @@ namespace DarkFogDirector
                 // 优先按 starIndex 解释
                 if (num >= 0 && num < galaxy.stars.Length) return num;
                 // 否则按 AstroId 解释（>= 1000000）
-                if (num >= 1000000)
+                if (num >= Director.AstroBase)
                 {
                     int si = Director.ToStarIndex(num);
                     if (si >= 0 && si < galaxy.stars.Length) return si;

@@ -84,7 +84,7 @@ namespace DarkFogDirector
                         // Slot 0 is skipped, and a slot whose id differs from its index is treated
                         // as unused.
                         if (tinders.buffer[i].id != i) continue;
-                        if (tinders.buffer[i].stage != 0) continue;
+                        if (tinders.buffer[i].stage != LaunchOrders.TinderSailingStage) continue;
                         if (tinders.buffer[i].targetHiveAstroId == 0) continue;
                         float s = Effective(hive.hiveAstroId, i);
                         if (s <= 0f) continue;
@@ -104,12 +104,12 @@ namespace DarkFogDirector
             if (tinder.originHiveAstroId <= 0) return;
             // 只改在途巡航火种（stage==0）；stage 为 254 或 -1 时保留覆盖，
             // 其余阶段清除该火种的覆盖，避免 (巢穴,火种id) 复用把残留覆盖泄到新火种。
-            if (tinder.stage != 0 && tinder.stage != 254 && tinder.stage != -1)
+            if (tinder.stage != LaunchOrders.TinderSailingStage && tinder.stage != LaunchOrders.TinderIdleStage && tinder.stage != -1)
             {
                 _perTinder.Remove(Key(tinder.originHiveAstroId, tinder.id));
                 return;
             }
-            if (tinder.stage != 0) return;
+            if (tinder.stage != LaunchOrders.TinderSailingStage) return;
             if (tinder.targetHiveAstroId == 0) return;
             float speed = Effective(tinder.originHiveAstroId, tinder.id);
             if (speed <= 0f) return;
