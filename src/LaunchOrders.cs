@@ -20,10 +20,6 @@ namespace DarkFogDirector
     /// </summary>
     internal static class LaunchOrders
     {
-        /// <summary>
-        /// Same value as Director.OrbitsPerStar.
-        /// </summary>
-        internal const int OrbitsPerStar = 8;
         internal const int TinderIdleStage = 254;
         /// <summary>
         /// StageName also treats -1 as take-off; any other stage is reported by its raw number.
