@@ -183,9 +183,7 @@ namespace DarkFogDirector
             {
                 // A failure while reading the live sector becomes the report text, so the log and
                 // the file still get written.
-                var data = GameMain.data;
-                var sector = data?.spaceSector;
-                report = Director.BuildDump(sector);
+                report = Director.BuildDump(GameMain.data?.spaceSector);
             }
             catch (Exception ex)
             {

@@ -50,8 +50,7 @@ namespace DarkFogDirector
 
         private static SpaceSector CurrentSector()
         {
-            var data = GameMain.data;
-            return data?.spaceSector;
+            return GameMain.data?.spaceSector;
         }
 
         private static string StarName(StarData star)

@@ -202,7 +202,7 @@ namespace DarkFogDirector
             DarkFogDirectorPlugin.LogWarn(
                 $"hive {hive.hiveAstroId}: cannot launch now (realized={hive.realized} " +
                 $"tinderDocks={(hive.tinderDocks != null ? hive.tinderDocks.Length : -1)} " +
-                $"tinders.cursor={(hive.tinders != null ? hive.tinders.cursor : -1)} proto={8119})");
+                $"tinders.cursor={(hive.tinders != null ? hive.tinders.cursor : -1)} proto=8119)");
 
             var order = new LaunchOrder();
             order.SourceHiveAstroId = hiveAstroId;
